@@ -422,9 +422,9 @@ namespace EvdaLor
         public bool ExitFactoryMode()
         {
             _lastReceived.Data = string.Empty;
-            // SendCal needs '#' in the reply and the device may already answer '>' here, so this
-            // step can report false after the switch has happened.
-            if (!SendCal(Cal.FactoryAccess, StandardPassword)) return false;
+            // The device answers '>' once it is back in standard mode, so SendCal's check for '#'
+            // does not decide the result; the wait below does.
+            SendCal(Cal.FactoryAccess, StandardPassword);
             for (int i = 0; i < 5; i++)
             {
                 Thread.Sleep(Delay);
@@ -584,8 +584,7 @@ namespace EvdaLor
             Thread.Sleep(Delay);
             // Temperature is sent in hundredths, e.g. 21.5 becomes 2150 and "02150"; the (int)
             // cast truncates toward zero.
-            if (!SendCal(Cal.SosTemp, ((int)(temperature * 100f)).ToString("D5"))) return true;
-            return false;
+            return SendCal(Cal.SosTemp, ((int)(temperature * 100f)).ToString("D5"));
         }
 
         /// <summary>
@@ -600,7 +599,7 @@ namespace EvdaLor
             }
             if (!_lastReceived.Data.Contains(FactoryChar)) return false;
             Thread.Sleep(Delay);
-            return !SendCal(Cal.DoSosCal);
+            return SendCal(Cal.DoSosCal);
         }
 
         public bool SetFactoryTempOffset(float tempOffset)
@@ -1109,8 +1108,8 @@ namespace EvdaLor
         }
 
         /// <summary>
-        /// The report reply is printed by the device, but nothing here sets the report flag, so it
-        /// arrives as ordinary chunks; the method returns false even when sending succeeds.
+        /// Sets the report flag before sending, so the reply is read until the prompt and reaches
+        /// listeners as one string; returns true once the report command is sent.
         /// </summary>
         public bool Report(bool verbose)
         {
@@ -1119,6 +1118,7 @@ namespace EvdaLor
             // The result is ignored, so the report is sent even if no prompt was seen.
             EnterCommandMode();
             Thread.Sleep(Delay);
+            _reportFlag = true;
             if (verbose)
             {
                 if (!Send(ReportVerboseString)) return false;
@@ -1128,7 +1128,7 @@ namespace EvdaLor
                 if (!Send(ReportString)) return false;
             }
 
-            return false;
+            return true;
         }
 
         /// <summary>

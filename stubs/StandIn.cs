@@ -17,6 +17,7 @@ namespace Stubs
             {
                 lock (Sync)
                 {
+                    if (!_serialPort.IsOpen) return;
                     foreach (char c in _serialPort.ReadExisting())
                         OnReceived(c);
                 }
@@ -34,7 +35,8 @@ namespace Stubs
 
         public void Dispose()
         {
-            _serialPort.Close();
+            lock (Sync)
+                _serialPort.Close();
         }
     }
 }

@@ -18,6 +18,14 @@ namespace EvdaLor.Tests
         public string Host => Path.Combine(_dir, "host");
         public string Device => Path.Combine(_dir, "device");
 
+        // xunit runs the tests on thread-pool threads, which the library's blocking waits hold, and
+        // the serial ports raise DataReceived on pool threads too: with a pool as small as the
+        // machine's cores, a reply can miss the library's 200 ms window while the pool grows.
+        static Cable()
+        {
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         public Cable()
         {
             _socat = Process.Start("socat", $"pty,raw,echo=0,link={Host} pty,raw,echo=0,link={Device}");
