@@ -133,8 +133,8 @@ namespace EvdaLor {
                 // reply to "V".
                 response = serialPort.ReadExisting();
                 if (send("V")) {
-                    // ReadExisting returns only what has already arrived, with no wait, so a reply
-                    // still in transit gives false.
+                    // The reply takes a moment to arrive, so the read waits 200 ms first.
+                    Thread.Sleep(200);
                     if (serialPort.ReadExisting().Contains("R"))
                         return true;
                 }

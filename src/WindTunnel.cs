@@ -142,8 +142,9 @@ namespace EvdaLor {
             // try to send the command and read a value
             if (send(command)) {
                 try {
-                    // Only bytes already received are read, with no wait, so an empty or partial
-                    // reply fails to parse and gives -1.
+                    // The reply takes a moment to arrive, so the read waits 200 ms first; an empty
+                    // or partial reply fails to parse and gives -1.
+                    Thread.Sleep(200);
                     stringVal = serialPort.ReadExisting();
                     set = Int32.Parse(stringVal);
                 }

@@ -33,5 +33,26 @@ namespace EvdaLor.Tests
             Assert.True(_tunnel.Disconnect());
             Assert.False(_tunnel.IsConnected());
         }
+
+        [Fact]
+        public void SetSpeedRunsTheFanCappedAt1600AndZeroStopsIt()
+        {
+            Assert.True(_tunnel.Connect());
+            Assert.True(_tunnel.SetSpeed(800));
+            Assert.Equal(800, _tunnel.getRpm());
+            Assert.True(_tunnel.SetSpeed(2000));
+            Assert.Equal(1600, _tunnel.getRpm());
+            Assert.True(_tunnel.SetSpeed(0));
+            Assert.Equal(0, _tunnel.getRpm());
+        }
+
+        [Fact]
+        public void StopStopsTheFan()
+        {
+            Assert.True(_tunnel.Connect());
+            Assert.True(_tunnel.SetSpeed(500));
+            Assert.True(_tunnel.Stop());
+            Assert.True(Cable.Until(() => !_device.Running));
+        }
     }
 }
