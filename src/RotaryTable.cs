@@ -146,8 +146,8 @@ namespace EvdaLor {
         // relative to the current zero index
         public bool MoveAbsolute(int degrees) {
             // The requested angle is multiplied by MULTIPLIER to get the table's step count, so 90
-            // degrees is sent as "IA1M+7200,R". A negative angle yields "+-" in the command text.
-            string command = String.Format("IA1M+{0},R", degrees * MULTIPLIER );
+            // degrees is sent as "IA1M+7200,R" and -90 degrees as "IA1M-7200,R".
+            string command = String.Format("IA1M{0:+0;-0},R", degrees * MULTIPLIER );
 
             if (send(command))
                 return true;
@@ -159,8 +159,8 @@ namespace EvdaLor {
         //  position
         public bool MoveRelative(int degrees) {
             // Same scaling as MoveAbsolute, but the step count is taken from the current position;
-            // 15 degrees becomes "I1M+1200,R".
-            string command = String.Format("I1M+{0},R", degrees * MULTIPLIER);
+            // 15 degrees becomes "I1M+1200,R" and -15 degrees "I1M-1200,R".
+            string command = String.Format("I1M{0:+0;-0},R", degrees * MULTIPLIER);
 
             if (send(command))
                 return true;

@@ -20,7 +20,7 @@ namespace EvdaLor {
                 try {
                     if(ports[i].Contains("COM")) {
                         // Names that do not start with "COM" or have a non-numeric suffix leave 0
-                        // in this slot.
+                        // in this slot and keep their own name.
                         portNums[i] = System.Convert.ToInt16(ports[i].Substring(3));
                     }
                 }
@@ -30,12 +30,12 @@ namespace EvdaLor {
 
             // Sorting as integers puts COM10 after COM9 instead of before COM2, as a string sort
             // would.
-            System.Array.Sort(portNums);
+            System.Array.Sort(portNums, ports);
 
             for(int i = 0; i < portNums.Length; i++) {
-                // Rebuilding every name from its number means a skipped entry comes back as
-                // "COM0".
-                ports[i] = "COM" + portNums[i].ToString();
+                // A skipped entry, left at 0, keeps the name it came with.
+                if(portNums[i] > 0)
+                    ports[i] = "COM" + portNums[i].ToString();
             }
 
 

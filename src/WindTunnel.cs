@@ -90,12 +90,11 @@ namespace EvdaLor {
                     // The 200 ms pause falls between setting the speed and sending the start
                     // command.
                     Thread.Sleep(200);
-                    // Both branches return true, so once the speed command is written, a failed
-                    // "E" start command is not reported.
+                    // A failed "E" start command is reported as a failure.
                     if (go())
                         return true;
                     else
-                        return true;
+                        return false;
                 }
                 else
                     return false;
@@ -127,7 +126,7 @@ namespace EvdaLor {
         public int getRpm() {
             string command = "O1";
             string stringVal = "";
-            int set = 0;
+            int set = -1;
 
             // Clear read buffer before sending command first
             try {
@@ -153,7 +152,7 @@ namespace EvdaLor {
                 }
             }
 
-            // If the send fails, 0 is returned rather than -1.
+            // If the send fails, -1 is returned.
             return set;
         }
     }

@@ -56,6 +56,8 @@ namespace EvdaLor.Tests
             Assert.Equal(400, _device.Position);
             Assert.True(_table.MoveRelative(5));
             Assert.True(Cable.Until(() => _device.Position == 800));
+            Assert.True(_table.MoveRelative(-10));
+            Assert.True(Cable.Until(() => _device.Position == 0));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.IO.Ports;
+using System.Linq;
 using Xunit;
 
 namespace EvdaLor.Tests
@@ -6,17 +7,14 @@ namespace EvdaLor.Tests
     public class UtilityTests
     {
         [Fact]
-        public void SerialPortsAreListedAsComNamesOrNone()
+        public void SerialPortsAreListedByTheirOwnNamesOrNone()
         {
             string[] found = SerialPort.GetPortNames();
             string[] ports = new Utility().GetSerialPorts();
             if (found.Length == 0)
                 Assert.Equal(new[] { "None" }, ports);
             else
-            {
-                Assert.Equal(found.Length, ports.Length);
-                Assert.All(ports, port => Assert.StartsWith("COM", port));
-            }
+                Assert.Equal(found.OrderBy(port => port), ports.OrderBy(port => port));
         }
     }
 }
