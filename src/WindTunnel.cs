@@ -84,7 +84,7 @@ namespace EvdaLor {
             else {
                 // D4 pads the value to four digits, so 250 is sent as "V0250\r"; the cap at
                 // MAX_RPM keeps it within four digits.
-                string command = String.Format("V{0:D4}\r", rpm.ToString("D4"));
+                string command = String.Format("V{0:D4}\r", rpm);
 
                 if (send(command)) {
                     // The 200 ms pause falls between setting the speed and sending the start
@@ -126,7 +126,7 @@ namespace EvdaLor {
         public int getRpm() {
             string command = "O1";
             string stringVal = "";
-            int set = -1;
+            int rpm = -1;
 
             // Clear read buffer before sending command first
             try {
@@ -145,7 +145,7 @@ namespace EvdaLor {
                     // or partial reply fails to parse and gives -1.
                     Thread.Sleep(200);
                     stringVal = serialPort.ReadExisting();
-                    set = Int32.Parse(stringVal);
+                    rpm = Int32.Parse(stringVal);
                 }
                 catch {
                     return -1;
@@ -153,7 +153,7 @@ namespace EvdaLor {
             }
 
             // If the send fails, -1 is returned.
-            return set;
+            return rpm;
         }
     }
 }
