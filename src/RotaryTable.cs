@@ -126,12 +126,10 @@ namespace EvdaLor {
 
         // Check to see if the table is ready to take the next command
         public bool Ready() {
-            string response = "";
-
             if(IsConnected()) {
                 // Draining the input buffer first keeps any stale bytes from being read as the
                 // reply to "V".
-                response = serialPort.ReadExisting();
+                serialPort.ReadExisting();
                 if (send("V")) {
                     // The reply takes a moment to arrive, so the read waits 200 ms first.
                     Thread.Sleep(200);
